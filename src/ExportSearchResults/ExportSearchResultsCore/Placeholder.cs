@@ -1,0 +1,9 @@
+namespace GarbeFen
+{
+    class Placeholder
+    {
+        public Placeholder()
+        {
+        }
+    }
+}
