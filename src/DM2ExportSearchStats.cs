@@ -6,14 +6,12 @@ using System.Linq;
 using System.Text;
 using Pelvevel.InfoRetrieval;
 using DM2ContentIndexingMsg;
-using DM2ExportSearch.Data;
 using DM2ExportSearch.Exceptions;
 using DM2ExportSearch.Utils;
 using SolrIRPlugin;
 using SolrIRPlugin.SolrQuery;
 using SolrIRPlugin.SolrResults;
-using WebBusinessLayer;
-using org.apache.solr.SolrSharp.Util.String;
+using static DM2ExportSearch.DM2ExportSearchGeneration;
 
 namespace DM2ExportSearch
 {
@@ -36,7 +34,7 @@ namespace DM2ExportSearch
         static SolrQueryLayer queryLayer;
 
         public DM2ExportSearchStats(string dwndGuid, string instance, CVExportSearchWriter writerType, string request, string statsField, string statsFacetField)
-                  : base(dwndGuid, instance, CVExportSearchType.Stats, writerType, request)
+                  : base(dwndGuid, instance, CVExportSearchType.STATS_EXPORT, writerType, request)
         {
            
             unsortedFileCounter = 1;
@@ -324,7 +322,7 @@ namespace DM2ExportSearch
                 flatListQueryBuilder.AddTransformationRule(queryBuilder.GetTransformationRules());
             }
             flatListQueryBuilder.TimeoutInMS = queryBuilder.TimeoutInMS;
-            flatListQueryBuilder.SetResponseWriterType(DM2SolrQueryBuilder.QueryResponseWriter.Csv);
+            flatListQueryBuilder.SetResponseWriterType(DM2SolrQueryBuilder.QueryResponseWriter.CSV);
             flatListQueryBuilder.Rows = rows;
 
             foreach (var filter in queryBuilder.QueryFilters)

@@ -8,7 +8,6 @@ using DM2WebDB;
 using ManagedLogging;
 using System.Reflection;
 using System.Threading;
-using com.pelvevel.biz.container.type;
 using com.pelvevel.biz.search;
 
 namespace DM2ExportSearch {
@@ -199,7 +198,7 @@ namespace DM2ExportSearch {
         return;
       } finally {
         if (!string.IsNullOrEmpty(errmsg) && !string.IsNullOrEmpty(downloadGuid)) {
-          Utilities.UpdateExportProgress(downloadGuid, EDMDownloadStatus.DM2_DOWNLOAD_FAILED, 0,
+          Utilities.UpdateExportProgress(downloadGuid, EDMDownloadStatus.FAILED, 0,
             errmsg, "", 0); // mark download as failed
         }
    

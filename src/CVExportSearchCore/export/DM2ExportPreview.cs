@@ -6,17 +6,13 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Net;
 using System.Text;
-using Pelvevel.InfoRetrieval;
 using com.pelvevel.biz.container;
-using com.pelvevel.biz.container.type;
-using com.pelvevel.biz.export.format.edrm11;
 using com.pelvevel.biz.sea;
 using com.pelvevel.biz.search;
 using com.pelvevel.biz.tags;
 using com.pelvevel.biz.userComment;
 using DM2ContentIndexingMsg;
 using DM2ExportSearch.Exceptions;
-using DM2ExportSearch.Logging;
 using DM2WebDB;
 using DM2WebLib;
 using DM2WebLib.Utils;
@@ -51,7 +47,7 @@ namespace DM2ExportSearch
             catch (Exception e)
             {
                 DM2ExportSearchGeneration.Logger.logException("DM2ExportPreview::ExportSearchResults", e);
-                Utils.Utilities.UpdateExportProgress(downloadGUID, EDMDownloadStatus.failed, progressPercentage, GetExportFailureReason(e));
+                Utils.Utilities.UpdateExportProgress(downloadGUID, EDMDownloadStatus.FAILED, progressPercentage, GetExportFailureReason(e));
             }
         }
 
@@ -187,7 +183,7 @@ namespace DM2ExportSearch
             if (pipeIPC.IsConnected)
             {
                 DM2ExportSearchGeneration.Logger.Error("DM2ExportPreview::WaitForPostProcessing", "Waiting for pipe to drain for downloadGUID:[{0}]", downloadGUID);
-                pipeIPC.WaitForPipeDrain();
+                if (OperatingSystem.IsWindows()) pipeIPC.WaitForPipeDrain(); //no pipe drain where the platform has none
                 DM2ExportSearchGeneration.Logger.Error("DM2ExportPreview::WaitForPostProcessing", "Pipe drained for downloadGUID:[{0}].. now wait for PHP process to end.", downloadGUID);
             }
             else
@@ -244,8 +240,8 @@ namespace DM2ExportSearch
         private void StartHTMLExportProcess()
         {
             string galaxyPhpHome = Path.Combine(dmConf.getGalaxyHomeDir(), "Base");
-            string htmlExportScriptPath = Path.Combine(dmConf.getGalaxyHomeDir(), "CVHtmlExporter\\CVHtmlExporter.php");
-            string phpBinPath = Path.Combine(galaxyPhpHome, "Php7\\php.exe");
+            string htmlExportScriptPath = Path.Combine(dmConf.getGalaxyHomeDir(), "CVHtmlExporter", "CVHtmlExporter.php");
+            string phpBinPath = Path.Combine(galaxyPhpHome, "Php7", "php.exe");
             var startInfo = new ProcessStartInfo
             {
                 FileName = phpBinPath,
@@ -281,7 +277,7 @@ namespace DM2ExportSearch
                 htmlExportProcess.BeginErrorReadLine();
 
                 DM2ExportSearchGeneration.Logger.Error("DM2ExportPreview::StartHTMLExportProcess", "Started preview export script using command:[{0} {1}] for downloadGUID:[{2}]", startInfo.FileName, commandArguments, downloadGUID);
-                DownLoadSet.updateExportJobDetails(this.downloadGUID, System.Diagnostics.Process.GetCurrentProcess().Id, htmlExportProcess.Id, EDMJobState.state_running);
+                DownLoadSet.updateExportJobDetails(this.downloadGUID, System.Diagnostics.Process.GetCurrentProcess().Id, htmlExportProcess.Id, EDMJobState.JOB_STATE_Running);
             }
             catch (Exception e)
             {

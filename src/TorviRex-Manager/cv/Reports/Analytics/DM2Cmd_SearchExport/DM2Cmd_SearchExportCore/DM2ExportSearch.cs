@@ -13,14 +13,13 @@ using com.pelvevel.biz.search;
 using DM2ContentIndexingMsg;
 using DM2ExportSearch.Exceptions;
 using DM2ExportSearch.Utils;
-using DM2ExportSearchGeneration;
+using static DM2ExportSearch.DM2ExportSearchGeneration;
 using DM2WebDB;
 using DM2WebLib;
 using DM2WebLib.DM2Cache;
 using SolrIRPlugin;
 using SolrIRPlugin.SolrQuery;
 using org.apache.solr.SolrSharp.Configuration;
-using org.apache.solr.SolrSharp.Query;
 using XmlManagedMsg;
 
 namespace DM2ExportSearch
@@ -605,13 +604,13 @@ namespace DM2ExportSearch
             ProcessStartInfo startInfo = new ProcessStartInfo();
             try
             {
-                string _7zipFilepath = Path.Combine(dmConf.getGalaxyHomeDir(), "Base\\cv7z.exe");
+                string _7zipFilepath = Path.Combine(dmConf.getGalaxyHomeDir(), "Base", "cv7z.exe");
                 if (reportFilename.Contains('"') || reportDirectory.Contains('"') || summaryFilepath.Contains('"'))
                 {
                     throw new ArgumentException("Export file path contains an invalid character");
                 }
-                startInfo.Arguments = string.Format(@"a -tzip ""{0}"" ""{1}\*.csv"" ""{2}""",
-                    reportFilename, reportDirectory, summaryFilepath);
+                startInfo.Arguments = string.Format(@"a -tzip ""{0}"" ""{1}"" ""{2}""",
+                    reportFilename, Path.Combine(reportDirectory, "*.csv"), summaryFilepath);
                 startInfo.CreateNoWindow = false;
                 startInfo.FileName = _7zipFilepath;
                 startInfo.UseShellExecute = false;

@@ -1,0 +1,8 @@
+namespace Pelvevel.InfoRetrieval
+{
+    public enum QueryOperator
+    {
+        AND,
+        OR
+    }
+}
