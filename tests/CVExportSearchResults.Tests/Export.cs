@@ -48,6 +48,12 @@ static class Export
         return guid;
     }
 
+    public static Dictionary<string, string> ReadArchive(string guid)
+    {
+        using var archive = System.IO.Compression.ZipFile.OpenRead(Path.Combine(ReportDirectory(guid), "SearchExport.7z"));
+        return archive.Entries.ToDictionary(entry => entry.Name, entry => new StreamReader(entry.Open()).ReadToEnd());
+    }
+
     public static Dictionary<string, object> Download(string guid)
     {
         using var connection = new NpgsqlConnection(dmConf.getDBConnectionString());
