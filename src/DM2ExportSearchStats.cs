@@ -212,7 +212,7 @@ namespace DM2ExportSearch
             IEnumerable<string> items = null;
             if (containsHeader)
             {
-                result[0] = string.Join(",", unsortedDT.Columns.Cast<DataColumn>().Select(col => col.ColumnName));
+                result[0] = string.Join(",", unsortedDT.Columns.Cast<DataColumn>().Skip(isStatsGroupFieldExplicitlyAdded ? 1 : 0).Select(col => col.ColumnName));
                 offsetIndex = 1;
             }
                 

@@ -160,7 +160,7 @@ namespace DM2ExportSearch {
                 DM2ExportSearch dm2ExportSearch;
                 if (fileType == DM2WebDB.EDMDownloadFileType.DM2_DOWNLOAD_WORD_CLOUD) {
                   dm2ExportSearch = new DM2ExportSearchStats(downloadGuid, localInstance,
-                                      DM2ContentIndexingMsg.CVExportSearchWriter.FORMAT_SOLRXML,
+                                      (CVExportSearchWriter)outputType,
                                       searchQuery, statsField, statsFacetField);
                 } else if (outputType == (int)CVExportSearchWriter.FORMAT_HTML) {
                   dm2ExportSearch = new DM2ExportPreview(downloadGuid, localInstance, searchQuery);
