@@ -1,4 +1,6 @@
 using System.IO;
+using System.Text;
+using System.Xml;
 using System.Xml.Serialization;
 
 namespace com.pelvevel.biz.common
@@ -6,14 +8,17 @@ namespace com.pelvevel.biz.common
     public static class utils
     {
         /// <summary>
-        /// Serializes a message to its XML form
+        /// Serializes a message to its XML form, declared as UTF-8
         /// </summary>
         public static string EncodeWrapper(object message)
         {
-            using (StringWriter writer = new StringWriter())
+            using (MemoryStream stream = new MemoryStream())
             {
-                new XmlSerializer(message.GetType()).Serialize(writer, message);
-                return writer.ToString();
+                using (XmlWriter writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true }))
+                {
+                    new XmlSerializer(message.GetType()).Serialize(writer, message);
+                }
+                return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
     }
