@@ -244,6 +244,7 @@ namespace DM2ExportSearch
         {
             string solrStatsField = queryLayer.GetDefaultSolrFieldName(statsFieldname);    //MODIFIEDTIME_I4
             string solrStatsFacetField = queryLayer.GetDefaultSolrFieldName(statsGroupFieldname);  //FILENAME_MTM_SZKB_HASH
+            groupToStatsMap = null; //a page without stats or facet result has no groups
             if (queryBuilder.SetStatsFacetPagingParameters(solrStatsField, solrStatsFacetField, offset, count))
             {
                 queryBuilder.SetResponseWriterType(DM2SolrQueryBuilder.QueryResponseWriter.Json);

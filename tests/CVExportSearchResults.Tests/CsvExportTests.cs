@@ -49,11 +49,62 @@ public class CsvExportTests
             string none = Export.Run("0", "3", "1", Export.Request("nothing", "", 0, Fields));
             Assert.Equal(2, Export.Download(none)["status"]);
             Assert.Contains("Total results\t\t:\t0", Export.ReadArchive(none)["ExportSummary.txt"]);
+
+            string noZone = Export.Run("0", "3", "1", Export.Request("budget", "", 0, "RESPONSE_FIELD_LIST=FILE_NAME,CLIENTID")
+                .Replace("<SearchParameters><param>JAVA_CLIENT_TIMEZONE_ID</param><value>UTC</value></SearchParameters>", ""));
+            Assert.Contains(" (UTC)\n", Export.ReadArchive(noZone)["ExportSummary.txt"]);
+
+            string staleArchive = Export.Prepare("0", "3", "1", Export.Request("budget", "", 0, Fields));
+            File.WriteAllText(Path.Combine(Export.ReportDirectory(staleArchive), "SearchExport.7z"), "not an archive");
+            DM2ExportSearch.DM2ExportSearchGeneration.Main(new[] { staleArchive, "Report", "Instance001" });
+            Assert.Equal(3, Export.Download(staleArchive)["status"]);
+            Assert.StartsWith("Unable to compress csv files", (string)Export.Download(staleArchive)["message"]);
         }
 
         string failed = Export.Run("0", "3", "1", Export.Request("report", "", 0, Fields));
         Assert.Equal(3, Export.Download(failed)["status"]);
         Assert.Equal($"Unable to create query builder for downloadGUID[{failed}]", Export.Download(failed)["message"]);
+    }
+
+    /// <summary>
+    /// Documents with one of 26 MB, past which a report file is split
+    /// </summary>
+    static string ManyDocuments(int count, int large) => "[" + string.Join(",", Enumerable.Range(1, count).Select(i =>
+        $"{{\"id\": \"{i}\", \"clid\": 2, \"FILE_NAME\": \"{(i == large ? new string('x', 26300000) : "f" + i)}\"}}")) + "]";
+
+    [Fact]
+    public void SplitFileKeepsItsHeaderAndTheLastPageStopsAtTheRequestedRows()
+    {
+        using var solr = new Solr(ManyDocuments(10003, 5001));
+
+        string guid = Export.Run("0", "3", "1", Export.Request("*", "", 10002, "RESPONSE_FIELD_LIST=id,CLIENTID,FILE_NAME"));
+
+        Assert.Equal("id,clid,FILE_NAME\n10001,2,f10001\n10002,2,f10002\n", Export.ReadArchive(guid)["AnalyticsReport_2.csv"].ReplaceLineEndings("\n"));
+        Assert.Equal(2, Export.Download(guid)["status"]);
+    }
+
+    [Fact]
+    public void SolrLostAfterASplitFailsTheExportAndTheProgramEnds()
+    {
+        var solr = new Solr(ManyDocuments(10003, 5001));
+        string guid = Export.Prepare("0", "3", "1", Export.Request("*", "", 0, "RESPONSE_FIELD_LIST=id,CLIENTID,FILE_NAME"));
+        using var program = System.Diagnostics.Process.Start("dotnet",
+            new[] { Path.Combine(AppContext.BaseDirectory, "CVExportSearchResults.dll"), guid, "Report", "Instance001" });
+        var firstFile = new FileInfo(Path.Combine(Export.ReportDirectory(guid), "AnalyticsReport_1.csv"));
+        for (int wait = 0; wait < 6000 && !program.HasExited && (firstFile.Exists ? firstFile.Length : 0) < 26214400; wait++)
+        {
+            Thread.Sleep(10);
+            firstFile.Refresh();
+        }
+        solr.Dispose();
+
+        bool ended = program.WaitForExit(60000);
+        if (!ended)
+        {
+            program.Kill();
+        }
+        Assert.True(ended);
+        Assert.Equal(3, Export.Download(guid)["status"]);
     }
 
     [Fact]

@@ -17,11 +17,11 @@ namespace DM2ExportSearch.Utils
         }
 
         /// <summary>
-        /// The client sends an IANA time zone id, which .NET takes as it is
+        /// The client sends an IANA time zone id, which .NET takes as it is; without one, times stay in GMT
         /// </summary>
         public static string GetDotNetTimezoneId(string clientTimezoneId)
         {
-            return clientTimezoneId;
+            return string.IsNullOrEmpty(clientTimezoneId) ? "UTC" : clientTimezoneId;
         }
 
         public static ResponseFieldDataType GetResponseFieldType(string fieldName, IEnumerable<string> integerToYesNoFields)

@@ -380,7 +380,7 @@ namespace DM2ExportSearch
                     summaryBuilder.AppendLine(string.Format("Created by user\t\t:\t{0} on {1} ({2})",
                         searchReq.userInformation.userName
                         , TimeZoneInfo.ConvertTimeFromUtc(DateTime.Now.ToUniversalTime(),
-                            TimeZoneInfo.FindSystemTimeZoneById(clientTimezoneId))
+                            TimeZoneInfo.FindSystemTimeZoneById(clientTimezoneId = Utilities.GetDotNetTimezoneId(clientTimezoneId)))
                             .ToString("ddd, dd MMM, hh:mm:ss tt"),
                         clientTimezoneId));
                 }
@@ -429,6 +429,10 @@ namespace DM2ExportSearch
             catch (Exception ex)
             {
                 Logger.logException("DM2ExportSearch::ExportReport", ex);
+                if (IsPostProcessingOfColumnsNeeded)
+                {
+                    filesToProcess.Add(END_POST_PROCESSING_TOKEN); //lets a started conversion thread end
+                }
                 Utilities.UpdateExportProgress(downloadGUID,
                     EDMDownloadStatus.FAILED,
                     progressPercentage,
@@ -456,7 +460,7 @@ namespace DM2ExportSearch
                 long currentElapsedTicks = timer.ElapsedTicks;
                 //Reset offset and row for paginating response
                 queryBuilder.Offset = (int)offset;
-                queryBuilder.Rows = pageSize;
+                queryBuilder.Rows = requestedRows > 0 && requestedRows - offset < pageSize ? (int)(requestedRows - offset) : pageSize;
                 GenerateExportFile(queryBuilder);
                 offset += pageSize;
                 pagesProcessed++;
@@ -525,11 +529,11 @@ namespace DM2ExportSearch
             string currentFilename = Path.Combine(reportDirectory, intermediateFilename);
             try
             {
-                //for CSV write only ignore header on next writes
-                if (reportWriter == CVExportSearchWriter.CSV && File.Exists(currentFilename))
+                //for CSV write only ignore header on next writes to the same file
+                if (reportWriter == CVExportSearchWriter.CSV)
                 {
                     qBuilder.SetResponseWriterProperty(
-                        DM2SolrQueryBuilder.CSVWriterProperties.header.ToString(), false.ToString());
+                        DM2SolrQueryBuilder.CSVWriterProperties.header.ToString(), (!File.Exists(currentFilename)).ToString());
                 }
                 Logger.DebugLvl("DM2ExportSearch::GenerateExportFile", 1,
                     "Report file [{0}] [offset:{1} rows:{2}] query : [{3}?{4}]",
@@ -615,8 +619,14 @@ namespace DM2ExportSearch
                 startInfo.FileName = _7zipFilepath;
                 startInfo.UseShellExecute = false;
                 startInfo.WorkingDirectory = Path.GetDirectoryName(_7zipFilepath);
-                Process compressionProc = Process.Start(startInfo);
-                compressionProc.WaitForExit();
+                using (Process compressionProc = Process.Start(startInfo))
+                {
+                    compressionProc.WaitForExit();
+                    if (compressionProc.ExitCode != 0)
+                    {
+                        throw new ReportCompressionException(string.Format("7z exited with code {0}", compressionProc.ExitCode));
+                    }
+                }
                 reportSizeInBytes = new FileInfo(reportFilename).Length/1024; // Size in KB
                 Logger.DebugLvl("DM2ExportSearch::CompressExportFile", 4,
                     "Successfully executed 7z zip command with arguments: [{0}]",
