@@ -239,7 +239,7 @@ namespace DM2ExportSearch
 
         protected void CreateQueryBuilder()
         {
-            SetReportPagingParams((int) searchReq.searchProcessingInfo.pageSize, (long) searchReq.searchProcessingInfo.resultOffset);
+            SetReportPagingParams((int) searchReq.searchProcessingInfo.pageSize, searchReq.searchProcessingInfo.resultOffset);
             CVSearchResp searchResp = new CVSearchResp();
             string queryUrl = string.Empty;
             string cachedQBuilderUniqueKey = string.Format("ExportSearchResults_{0}", processId);
@@ -480,7 +480,7 @@ namespace DM2ExportSearch
                 //requestedRows <= 0 implies export all records
                 hasMoreResults = requestedRows <= 0 ? offset < totalResultCount : offset < requestedRows;
                 long currentElapsedTicks2 = timer.ElapsedTicks;
-                int budgetTakenMS = (int)(((long)((1.000/((double)minimumBudgetPercent)) * (currentElapsedTicks2 - currentElapsedTicks))/(double)Stopwatch.Frequency) * 1000);
+                int budgetTakenMS = (int)(((long)((1.000/minimumBudgetPercent) * (currentElapsedTicks2 - currentElapsedTicks))/(double)Stopwatch.Frequency) * 1000);
                 if (budgetTakenMS > 0)
                 {
                     Logger.DebugLvl("DM2ExportSearch::ExportResults", 2, "Waiting {0}ms before continue to process results to avoid CPU pegging.", budgetTakenMS);
@@ -493,8 +493,7 @@ namespace DM2ExportSearch
         {
             FileInfo fi = new FileInfo(exportFilepath);
             //26-214-400 Bytes is 25MB in binary
-            bool result = fi.Exists && fi.Length >= 26214400;
-            return result;
+            return fi.Exists && fi.Length >= 26214400;
         }
 
         private void AddToPostProcessingQueueIfNeeded(string exportFilepath)
@@ -831,8 +830,6 @@ namespace DM2ExportSearch
             }
             for (int index = 0; index < arrayOfColumnNames.Length; index++)
             {
-                column = postProcessColumns.Where(x => x.columnNumber == index)
-                    .FirstOrDefault();
                 if (enablePostProcessCols &&
                     ((column = postProcessColumns.Where(x => x.columnNumber == index)
                     .FirstOrDefault()) != null))

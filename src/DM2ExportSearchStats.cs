@@ -94,7 +94,7 @@ namespace DM2ExportSearch
                     {
                         fieldValues.Add(queryLayer.EscapeLuceneSpecialCharacters(groupToStatsMap[groupToStatsMapIndex].Key));
                         cumulativeFileCount += (int)groupToStatsMap[groupToStatsMapIndex].Value.count;
-                        totalResultCount += (int)groupToStatsMap[groupToStatsMapIndex].Value.count;
+                        totalResultCount += groupToStatsMap[groupToStatsMapIndex].Value.count;
                         
                         if (cumulativeFileCount >= maxPageSize)
                         {

@@ -138,7 +138,7 @@ namespace DM2ExportSearch {
                 exportResultsInput.fileType = (int)fileType;
                 exportResultsInput.summaryInfo = summaryInfo;
                 exportResultsInput.downloadGUID = downloadGuid;
-                CVSearchReader sr = ((SearchImpl)reviewSetSearch).ExportSearchResults(cvSearchReq, exportResultsInput);
+                CVSearchReader sr = reviewSetSearch.ExportSearchResults(cvSearchReq, exportResultsInput);
                 sr.Close();
               } else if (dmConf.isNewExportSeq() && IsNewExportSupported(fileType)) {
                 logger.DebugLvl("DM2ExportSearchGeneration::Main", 1, "New Export sequence is enabled. Export report generation will be done using solr export handler");
@@ -279,7 +279,7 @@ namespace DM2ExportSearch {
           ++readcount;
         }
         sr.Close();
-        if ((int)fileType < (int)EDMDownloadFileType.DM2_DOWNLOAD_PII_CAT ||
+        if (fileType < EDMDownloadFileType.DM2_DOWNLOAD_PII_CAT ||
             writer <= 0) {
           logger.DebugLvl("DM2ExportSearchGeneration::ReadInputParameters", 0x0001,
             "DownloadGUID:[{0}] Invalid fileType:[{1}] or writerType:[{2}] passed. Usage: CVExportSearchResults.exe <downloadGUID>", downloadGuid, fileType, writer);

@@ -290,7 +290,7 @@ namespace DM2ExportSearch
             int origPgSize = (int)searchReq.searchProcessingInfo.pageSize; //pageSize will always be <= maxPageSize here (i.e 500)
             long origOffset = searchReq.searchProcessingInfo.resultOffset;
             CreateQueryBuilder();
-            numRespPages = (long)Math.Ceiling((double)totalResultCount / (double)pageSize); //calculate the number of displayable "pages" in the preview, based on UI's page size
+            numRespPages = (long)Math.Ceiling((double)totalResultCount / pageSize); //calculate the number of displayable "pages" in the preview, based on UI's page size
             searchReq.searchProcessingInfo.pageSize = (uint)origPgSize;
             searchReq.searchProcessingInfo.resultOffset = origOffset;
         }
