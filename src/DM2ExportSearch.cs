@@ -457,7 +457,7 @@ namespace DM2ExportSearch
             {
                 timer.Reset();
                 timer.Start();
-                long currentElapsedTicks = timer.ElapsedTicks;
+                long pageStartTicks = timer.ElapsedTicks;
                 //Reset offset and row for paginating response
                 queryBuilder.Offset = (int)offset;
                 queryBuilder.Rows = requestedRows > 0 && requestedRows - offset < pageSize ? (int)(requestedRows - offset) : pageSize;
@@ -479,8 +479,8 @@ namespace DM2ExportSearch
                 }
                 //requestedRows <= 0 implies export all records
                 hasMoreResults = requestedRows <= 0 ? offset < totalResultCount : offset < requestedRows;
-                long currentElapsedTicks2 = timer.ElapsedTicks;
-                int budgetTakenMS = (int)(((long)((1.000/minimumBudgetPercent) * (currentElapsedTicks2 - currentElapsedTicks))/(double)Stopwatch.Frequency) * 1000);
+                long pageEndTicks = timer.ElapsedTicks;
+                int budgetTakenMS = (int)(((long)((1.000/minimumBudgetPercent) * (pageEndTicks - pageStartTicks))/(double)Stopwatch.Frequency) * 1000);
                 if (budgetTakenMS > 0)
                 {
                     Logger.DebugLvl("DM2ExportSearch::ExportResults", 2, "Waiting {0}ms before continue to process results to avoid CPU pegging.", budgetTakenMS);

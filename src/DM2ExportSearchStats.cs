@@ -152,14 +152,14 @@ namespace DM2ExportSearch
         {
             if (reportWriter == CVExportSearchWriter.CSV)
             {
-                string uuid = string.Format("TempSortFile_{0}.csv", unsortedFileCounter++);
-                string unsortedReportFilePath = Path.Combine(unsortedFileDirectory, uuid);
+                string unsortedFilename = string.Format("TempSortFile_{0}.csv", unsortedFileCounter++);
+                string unsortedReportFilePath = Path.Combine(unsortedFileDirectory, unsortedFilename);
                 base.WriteToExportFile(stream, unsortedReportFilePath);
 
                 /// Create xml schema file for this dataset
                 /// by comparing it with actual csv schema file.
                 bool containsHeader = !File.Exists(reportFilePath);
-                CreateSpreadSheetSchemaFile(unsortedFileDirectory, uuid, flatListQueryBuilder.GetFieldNames(false), false, containsHeader);
+                CreateSpreadSheetSchemaFile(unsortedFileDirectory, unsortedFilename, flatListQueryBuilder.GetFieldNames(false), false, containsHeader);
                 DataTable unsortedDT = Utils.Utilities.GetDataTableFromCSVFile(unsortedReportFilePath, downloadGUID, true);
                 if (unsortedDT != null && unsortedDT.Rows.Count > 0)
                 {
