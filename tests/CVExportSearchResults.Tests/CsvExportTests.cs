@@ -1,5 +1,6 @@
 using com.pelvevel.biz.search;
 using DM2ContentIndexingMsg;
+using DM2WebDB;
 
 namespace CVExportSearchResults.Tests;
 
@@ -33,7 +34,7 @@ public class CsvExportTests
         Assert.Contains("Created by user\t\t:\talice", files["ExportSummary.txt"]);
         Assert.Contains("Search keyword\t\t:\treport\nApplied Filters\t\t:\tSize > 1MB\nClient(s) selected\t:\talpha,beta\nTotal results\t\t:\t2", files["ExportSummary.txt"]);
         var download = Export.Download(guid);
-        Assert.Equal(2, download["status"]);
+        Assert.Equal((int)EDMDownloadStatus.COMPLETED, download["status"]);
         Assert.Equal(Path.Combine(Export.ReportDirectory(guid), "SearchExport.7z"), download["file_name"]);
         Assert.Equal(new FileInfo((string)download["file_name"]).Length / 1024, download["size_kb"]);
     }
@@ -47,7 +48,7 @@ public class CsvExportTests
             Assert.Equal("File name,Client,Modified\nbudget.xlsx,2,03/02/2024 03:04:05\n", Export.ReadArchive(all)["AnalyticsReport_1.csv"].ReplaceLineEndings("\n"));
 
             string none = Export.Run("0", "3", "1", Export.Request("nothing", "", 0, Fields));
-            Assert.Equal(2, Export.Download(none)["status"]);
+            Assert.Equal((int)EDMDownloadStatus.COMPLETED, Export.Download(none)["status"]);
             Assert.Contains("Total results\t\t:\t0", Export.ReadArchive(none)["ExportSummary.txt"]);
 
             string noZone = Export.Run("0", "3", "1", Export.Request("budget", "", 0, "RESPONSE_FIELD_LIST=FILE_NAME,CLIENTID")
@@ -57,12 +58,12 @@ public class CsvExportTests
             string staleArchive = Export.Prepare("0", "3", "1", Export.Request("budget", "", 0, Fields));
             File.WriteAllText(Path.Combine(Export.ReportDirectory(staleArchive), "SearchExport.7z"), "not an archive");
             DM2ExportSearch.DM2ExportSearchGeneration.Main(new[] { staleArchive, "Report", "Instance001" });
-            Assert.Equal(3, Export.Download(staleArchive)["status"]);
+            Assert.Equal((int)EDMDownloadStatus.FAILED, Export.Download(staleArchive)["status"]);
             Assert.StartsWith("Unable to compress csv files", (string)Export.Download(staleArchive)["message"]);
         }
 
         string failed = Export.Run("0", "3", "1", Export.Request("report", "", 0, Fields));
-        Assert.Equal(3, Export.Download(failed)["status"]);
+        Assert.Equal((int)EDMDownloadStatus.FAILED, Export.Download(failed)["status"]);
         Assert.Equal($"Unable to create query builder for downloadGUID[{failed}]", Export.Download(failed)["message"]);
     }
 
@@ -80,7 +81,7 @@ public class CsvExportTests
         string guid = Export.Run("0", "3", "1", Export.Request("*", "", 10002, "RESPONSE_FIELD_LIST=id,CLIENTID,FILE_NAME"));
 
         Assert.Equal("id,clid,FILE_NAME\n10001,2,f10001\n10002,2,f10002\n", Export.ReadArchive(guid)["AnalyticsReport_2.csv"].ReplaceLineEndings("\n"));
-        Assert.Equal(2, Export.Download(guid)["status"]);
+        Assert.Equal((int)EDMDownloadStatus.COMPLETED, Export.Download(guid)["status"]);
     }
 
     [Fact]
@@ -104,7 +105,7 @@ public class CsvExportTests
             program.Kill();
         }
         Assert.True(ended);
-        Assert.Equal(3, Export.Download(guid)["status"]);
+        Assert.Equal((int)EDMDownloadStatus.FAILED, Export.Download(guid)["status"]);
     }
 
     [Fact]

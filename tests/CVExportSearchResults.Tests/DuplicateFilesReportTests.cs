@@ -1,3 +1,5 @@
+using DM2WebDB;
+
 namespace CVExportSearchResults.Tests;
 
 public class DuplicateFilesReportTests
@@ -27,7 +29,7 @@ public class DuplicateFilesReportTests
             files["AnalyticsReport_1.csv"].ReplaceLineEndings("\n"));
         Assert.Contains("Find duplicates by\t:\tFile name, Size and Modified time", files["ExportSummary.txt"]);
         Assert.Contains("Duplicate Count\t\t:\t2\nDuplicate Files\t\t:\t3\nTotal items\t\t\t:\t5", files["ExportSummary.txt"].ReplaceLineEndings("\n"));
-        Assert.Equal(2, Export.Download(guid)["status"]);
+        Assert.Equal((int)EDMDownloadStatus.COMPLETED, Export.Download(guid)["status"]);
     }
 
     [Fact]

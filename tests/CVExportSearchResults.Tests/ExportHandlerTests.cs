@@ -1,3 +1,5 @@
+using DM2WebDB;
+
 namespace CVExportSearchResults.Tests;
 
 public class ExportHandlerTests
@@ -27,7 +29,7 @@ public class ExportHandlerTests
             Assert.Equal("id,FILE_NAME\n1,a.txt\n2,b.txt\n3,a.txt\n5,d.txt\n", Report(matches));
             Assert.Equal("Export summary\nCreated by user\t\t:\talice\nApplied Filters\t\t:\tSize > 1MB\nTotal results\t\t:\t4\n", Summary(matches));
             var download = Export.Download(matches);
-            Assert.Equal(2, download["status"]);
+            Assert.Equal((int)EDMDownloadStatus.COMPLETED, download["status"]);
             Assert.Equal(Path.Combine(Export.ReportDirectory(matches), "Report.csv"), download["file_name"]);
             Assert.Equal("id,FILENAME_MTM_SZKB_HASH\n1,h1\n3,h1\n", Report(duplicates));
         }
@@ -45,7 +47,7 @@ public class ExportHandlerTests
         string guid = Export.Run("0", "5", "1", Export.Request("*", "", 0, "RESPONSE_FIELD_LIST=id,FILE_NAME", "REVIEWSET_ID=7"));
 
         Assert.Equal("id,FILE_NAME\n1,a.txt\n2,b.txt\n", Report(guid));
-        Assert.Equal(2, Export.Download(guid)["status"]);
+        Assert.Equal((int)EDMDownloadStatus.COMPLETED, Export.Download(guid)["status"]);
     }
 
     [Fact]
@@ -61,7 +63,7 @@ public class ExportHandlerTests
 
         Assert.Equal("FILE_NAME,id,Change\nc.pdf,4,Added\nb.txt,2,Deleted\nd.txt,5,Deleted\n", Report(changed));
         Assert.Contains("Total results\t\t:\t3", Summary(changed));
-        Assert.Equal(2, Export.Download(changed)["status"]);
+        Assert.Equal((int)EDMDownloadStatus.COMPLETED, Export.Download(changed)["status"]);
         Assert.Equal("FILE_NAME,id,Change\n", Report(same));
     }
 }

@@ -1,4 +1,5 @@
 using DM2ExportSearch;
+using DM2WebDB;
 
 namespace CVExportSearchResults.Tests;
 
@@ -10,9 +11,9 @@ public class StartUpTests
         string guid = Export.Run("0", "3", "1", "<CVSearchReq><broken");
 
         var download = Export.Download(guid);
-        Assert.Equal(3, download["status"]);
+        Assert.Equal((int)EDMDownloadStatus.FAILED, download["status"]);
         Assert.Equal(Environment.ProcessId, download["process_id"]);
-        Assert.Equal(1, download["job_state"]);
+        Assert.Equal((int)EDMJobState.JOB_STATE_Running, download["job_state"]);
         Assert.Contains("There is an error in XML document", (string)download["message"]);
     }
 
@@ -32,7 +33,7 @@ public class StartUpTests
         foreach (var (guid, reason) in refused)
         {
             Assert.Contains($"DownloadGUID:[{guid}] {reason}", Export.Log);
-            Assert.Equal(1, Export.Download(guid)["status"]);
+            Assert.Equal((int)EDMDownloadStatus.RUNNING, Export.Download(guid)["status"]);
             Assert.DoesNotContain(Directory.GetFiles(Export.ReportDirectory(guid)), f => !f.EndsWith("Parameters.txt"));
         }
     }
@@ -51,9 +52,9 @@ public class StartUpTests
         string guid = Export.Prepare();
         var run = Task.Run(() => DM2ExportSearchGeneration.Main(new[] { guid, "Report", "Instance001" }));
         await Task.Delay(1000);
-        Assert.Equal(0, Export.Download(guid)["status"]);
+        Assert.Equal((int)EDMDownloadStatus.NOT_STARTED, Export.Download(guid)["status"]);
         File.Delete(sleepFile);
         await run.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal(1, Export.Download(guid)["status"]);
+        Assert.Equal((int)EDMDownloadStatus.RUNNING, Export.Download(guid)["status"]);
     }
 }
